@@ -6,6 +6,7 @@ namespace Solrenia.FieldArtillery
     {
         public string m_prefab; public Transform m_swivel;
         public long User => 0L;
+        internal void Configure(MountedGun spec, GunBuilder builder) { m_prefab = spec.Prefab; m_swivel = builder.Swivel; }
         public string GetHoverText() => ""; public string GetHoverName() => "";
         public bool Interact(Humanoid user, bool hold, bool alt) => false;
         public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
