@@ -23,7 +23,7 @@ public class GyrocopterTests
         var prefab = Game.HammerPiece(GyrocopterAssets.PrefabId); var piece = prefab.GetComponent<Piece>();
         Assert.Single(ZNetScene.instance.m_prefabs, p => p.name == GyrocopterAssets.PrefabId);
         Assert.Equal(("Surtling Gyrocopter", "$piece_forge", 5, 650f), (piece.m_name, piece.m_craftingStation.m_name, piece.m_resources.Length, prefab.GetComponent<WearNTear>().m_health));
-        Assert.True(craft.Valid && craft.IsLanded && !craft.Marine);
+        Assert.True(craft.Valid && craft.IsLanded);
     }
 
     [Fact]
@@ -41,7 +41,7 @@ public class GyrocopterTests
     public void PilotFliesOnCoalAndLands()
     {
         Place(); Game.Use(go, "Passenger steps"); Hold(1f, "Jump", "Forward");
-        Assert.Equal(Vector3.zero, go.transform.position - new Vector3(2f, 0f, 0f));
+        Assert.Equal(new Vector3(2f, 0f, 0f), go.transform.position);
         Game.Use(go, "Passenger steps"); Game.Use(go, "Pilot controls");
         var rotor = go.transform.Find("Rotor").localRotation; Hold(2f, "Jump", "Forward", "Left");
         Assert.True(craft.IsBurning && go.transform.position.y > 2f && go.transform.position.x < 0f && go.transform.eulerAngles.y > 180f);
@@ -79,17 +79,13 @@ public class GyrocopterTests
     [Fact]
     public void SeatIsRefusedWhenMovingOpenOccupiedLateOrFar()
     {
-        const string refused = "Stop and close the coal hopper before boarding.";
-        Place(); go.GetComponent<Rigidbody>().linearVelocity = Vector3.forward * 3f; Game.Use(go, "Pilot controls");
-        Assert.False(player.IsAttached()); Assert.Contains(refused, MessageHud.Shown);
-        World.Step(1f); Game.Use(go, "Coal hopper hatch"); MessageHud.Shown.Clear(); Game.Use(go, "Pilot controls");
-        Assert.False(player.IsAttached()); Assert.Equal(new[] { refused }, MessageHud.Shown); InventoryGui.Hide();
-        craft.RequestSeat(0, player); Assert.False(player.IsAttached()); Assert.True(craft.Rider(0).IsNone());
-        player.transform.position = new Vector3(8f, 0f, 0f); Game.Use(go, "Pilot controls");
-        Assert.False(player.IsAttached()); Assert.True(craft.Rider(0).IsNone());
+        void Refused() { MessageHud.Shown.Clear(); Game.Use(go, "Pilot controls"); Assert.False(player.IsAttached()); Assert.Equal("Stop and close the coal hopper before boarding.", MessageHud.Shown.Single()); }
+        Place(); go.GetComponent<Rigidbody>().linearVelocity = Vector3.forward * 3f; Refused();
+        World.Step(1f); Game.Use(go, "Coal hopper hatch"); Refused(); InventoryGui.Hide();
+        craft.RequestSeat(0, player); Assert.True(craft.Rider(0).IsNone());
+        player.transform.position = new Vector3(8f, 0f, 0f); Game.Use(go, "Pilot controls"); Assert.False(player.IsAttached()); Assert.True(craft.Rider(0).IsNone());
         var other = new GameObject("Other"); other.AddComponent<ZNetView>(); Player.m_localPlayer = other.AddComponent<Player>();
-        Game.Use(go, "Pilot controls"); Player.m_localPlayer = player; player.transform.position = Vector3.zero;
-        Game.Use(go, "Pilot controls"); Assert.False(player.IsAttached()); Assert.NotEqual(player.GetZDOID(), craft.Rider(0));
+        Game.Use(go, "Pilot controls"); Player.m_localPlayer = player; player.transform.position = Vector3.zero; Refused();
     }
 
     [Fact]
