@@ -30,10 +30,11 @@ void Run(string[] w, string rest)
     float F(int i) => float.Parse(w[i], CultureInfo.InvariantCulture);
     Vector3 At(int i) => new(F(i), F(i + 1), F(i + 2));
     GameObject Item(string name) => ObjectDB.instance.GetItemPrefab(name) ?? throw new ArgumentException("no item called " + name);
+    string Named(string item) => Item(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
     var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
     switch (w[0])
     {
-        case "give": Say($"gave {inventory.AddItem(Item(w[1]), int.Parse(w[2]))} {w[1]}; you have {inventory.CountItems(w[1])}"); break;
+        case "give": Say($"gave {inventory.AddItem(Item(w[1]), int.Parse(w[2]))} {w[1]}; you have {inventory.CountItems(Named(w[1]))}"); break;
         case "place":
             var piece = hammer.FirstOrDefault(p => p.name == w[1]);
             if (!piece) { Say($"{w[1]} is not among the hammer's pieces: {string.Join(", ", hammer.Select(p => p.name))}"); break; }
@@ -53,8 +54,8 @@ void Run(string[] w, string rest)
             break;
         case "put":
             if (!InventoryGui.Current) { Say("nothing is open"); break; }
-            int added = InventoryGui.Current.GetInventory().AddItem(Item(w[1]), Math.Min(int.Parse(w[2]), inventory.CountItems(w[1])));
-            inventory.RemoveItem(w[1], added); Say($"put {added} {w[1]} into {InventoryGui.Current.m_name}; it holds {Contents(InventoryGui.Current)}"); break;
+            int added = InventoryGui.Current.GetInventory().AddItem(Item(w[1]), Math.Min(int.Parse(w[2]), inventory.CountItems(Named(w[1]))));
+            inventory.RemoveItem(Named(w[1]), added); Say($"put {added} {w[1]} into {InventoryGui.Current.m_name}; it holds {Contents(InventoryGui.Current)}"); break;
         case "close": InventoryGui.Hide(); Say("closed"); break;
         case "press": foreach (var key in w.Skip(1)) ZInput.Press(key); Say("holding " + string.Join(" ", w.Skip(1))); break;
         case "release": foreach (var key in w.Skip(1)) ZInput.Release(key); Say("released " + string.Join(" ", w.Skip(1))); break;
@@ -82,7 +83,7 @@ void Face(string path)
 string Contents(Container container)
 {
     var items = container.GetInventory().GetAllItems();
-    return items.Count == 0 ? "nothing" : string.Join(", ", items.Select(i => $"{i.m_stack} {i.m_shared.m_name}"));
+    return items.Count == 0 ? "nothing" : string.Join(", ", items.Select(i => $"{i.m_stack} {i.m_dropPrefab.name}"));
 }
 
 void Status(string label, GameObject go)

@@ -34,8 +34,9 @@ namespace Solrenia.FieldArtillery
             var at = player.GetHoverObject();
             if (at == m_slot.gameObject)
             {
-                if (player.GetInventory().CountItems(m_feed) == 0) { player.Message(MessageHud.MessageType.Center, $"No {m_feed} to load."); return false; }
-                player.GetInventory().RemoveItem(m_feed, 1); m_nview.GetZDO().Set("rounds", Rounds + 1);
+                var feed = ObjectDB.instance.GetItemPrefab(m_feed)?.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                if (player.GetInventory().CountItems(feed) == 0) { player.Message(MessageHud.MessageType.Center, $"No {m_feed} to load."); return false; }
+                player.GetInventory().RemoveItem(feed, 1); m_nview.GetZDO().Set("rounds", Rounds + 1);
                 NativeAudio.Cue(m_sounds.Load, m_slot.position, 1f); return true;
             }
             if (at != m_grips.gameObject) return false;

@@ -47,7 +47,7 @@ public static class World
         GameObject Item(string name, int stack, params string[] textures)
         {
             var g = Prefab(name, items); var data = g.AddComponent<ItemDrop>().m_itemData;
-            data.m_shared.m_name = name; data.m_shared.m_maxStackSize = stack; data.m_dropPrefab = g;
+            data.m_shared.m_name = "$item_" + name.ToLowerInvariant(); data.m_shared.m_maxStackSize = stack; data.m_dropPrefab = g;
             if (textures.Length > 0) g.AddComponent<MeshRenderer>().sharedMaterials = textures.Select(Surface).ToArray();
             return g;
         }

@@ -29,7 +29,7 @@ public class GunTests
     public void GunnerLoadsAimsAndShootsABoltIntoATarget()
     {
         Man(2); Game.Use(boat, "Slot");
-        Assert.Equal((player.GetPlayerID(), 1, 1, (IDoodadController)gun), (gun.User, Rounds, player.GetInventory().CountItems("BoltIron"), player.GetDoodadController()));
+        Assert.Equal((player.GetPlayerID(), 1, 1, (IDoodadController)gun), (gun.User, Rounds, player.GetInventory().CountItems("$item_boltiron"), player.GetDoodadController()));
         var target = Target(10f, 20f);
         Assert.Equal(0.63f, BoltScale);
         ZInput.Press("Attack"); World.Step(0.5f);
@@ -55,7 +55,7 @@ public class GunTests
     {
         Man(2); ZInput.Press("Attack"); var target = Target(3f, 10f);
         Game.Use(boat, "Slot"); Game.Use(boat, "Slot"); Game.Use(boat, "Slot");
-        Assert.Equal((2, 0, 40f), (Rounds, player.GetInventory().CountItems("BoltIron"), target.GetHealth()));
+        Assert.Equal((2, 0, 40f), (Rounds, player.GetInventory().CountItems("$item_boltiron"), target.GetHealth()));
         Assert.Contains("No BoltIron to load.", MessageHud.Shown);
         World.Step(0.3f);
         Assert.Equal((1, 0f, -40f), (Rounds, BoltScale, target.GetHealth()));
