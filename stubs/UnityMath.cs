@@ -42,7 +42,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 ProjectOnPlane(Vector3 v, Vector3 n) => v - Project(v, n);
     public static Vector3 ClampMagnitude(Vector3 v, float max) => v.sqrMagnitude > max * max ? v.normalized * max : v;
     public static Vector3 MoveTowards(Vector3 a, Vector3 b, float step) { var d = b - a; float m = d.magnitude; return m <= step || m < 1e-6f ? b : a + d / m * step; }
-    public static float Angle(Vector3 a, Vector3 b) { float d = MathF.Sqrt(a.sqrMagnitude * b.sqrMagnitude); return d < 1e-15f ? 0f : MathF.Acos(Mathf.Clamp(Dot(a, b) / d, -1f, 1f)) * Mathf.Rad2Deg; }
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
@@ -77,7 +76,6 @@ public struct Quaternion
     public static Quaternion Euler(float x, float y, float z) => AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
     public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
-    public static float Angle(Quaternion a, Quaternion b) => MathF.Acos(MathF.Min(MathF.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f)) * 2f * Mathf.Rad2Deg;
     public static Quaternion LookRotation(Vector3 forward, Vector3 up)
     {
         var f = forward.normalized; var r = Vector3.Cross(up, f).normalized;
@@ -107,7 +105,7 @@ public struct Color
 {
     public float r, g, b, a;
     public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
-    public static Color white => new(1f, 1f, 1f); public static Color black => new(0f, 0f, 0f);
+    public static Color white => new(1f, 1f, 1f);
 }
 
 public struct Rect
@@ -136,17 +134,15 @@ public static class Mathf
     public static int Clamp(int v, int lo, int hi) => v < lo ? lo : v > hi ? hi : v;
     public static float Clamp01(float v) => Clamp(v, 0f, 1f);
     public static float Sign(float v) => v >= 0f ? 1f : -1f;
-    public static float Sqrt(float v) => MathF.Sqrt(v); public static float Exp(float v) => MathF.Exp(v); public static float Pow(float a, float b) => MathF.Pow(a, b);
+    public static float Sqrt(float v) => MathF.Sqrt(v); public static float Exp(float v) => MathF.Exp(v);
     public static float Sin(float v) => MathF.Sin(v); public static float Cos(float v) => MathF.Cos(v);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x); public static float Asin(float v) => MathF.Asin(v);
-    public static float Floor(float v) => MathF.Floor(v); public static int RoundToInt(float v) => (int)MathF.Round(v); public static int FloorToInt(float v) => (int)MathF.Floor(v);
+    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
+    public static int RoundToInt(float v) => (int)MathF.Round(v);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
     public static float MoveTowards(float current, float target, float step) => MathF.Abs(target - current) <= step ? target : current + MathF.Sign(target - current) * step;
     public static float Repeat(float t, float length) => Clamp(t - MathF.Floor(t / length) * length, 0f, length);
     public static float DeltaAngle(float current, float target) { float d = Repeat(target - current, 360f); return d > 180f ? d - 360f : d; }
-    public static float MoveTowardsAngle(float current, float target, float step) { float d = DeltaAngle(current, target); return -step < d && d < step ? target : MoveTowards(current, current + d, step); }
-    public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1e-6f);
 }
 
 public static class Random

@@ -74,15 +74,11 @@ public sealed class BoxCollider : Collider
     }
 }
 
-public struct ContactPoint { public Vector3 point, normal; public Collider thisCollider, otherCollider; }
+public struct ContactPoint { public Vector3 point, normal; }
 
 public class Collision
 {
-    internal ContactPoint[] contacts;
-    public Collider collider { get; internal set; }
-    public Rigidbody rigidbody => collider.attachedRigidbody;
-    public GameObject gameObject => collider.gameObject;
-    public Vector3 relativeVelocity { get; internal set; }
+    internal ContactPoint[] contacts; public Collider collider { get; internal set; }
     public int contactCount => contacts.Length;
     public ContactPoint GetContact(int index) => contacts[index];
 }
@@ -139,8 +135,7 @@ public static class Physics
                     now.Add((b, other));
                     var hit = new Collision
                     {
-                        collider = other, relativeVelocity = b.linearVelocity - (otherBody ? otherBody.linearVelocity : Vector3.zero),
-                        contacts = new[] { new ContactPoint { point = (lo + hi) * 0.5f, normal = normal, thisCollider = mine, otherCollider = other } }
+                        collider = other, contacts = new[] { new ContactPoint { point = (lo + hi) * 0.5f, normal = normal } }
                     };
                     if (!otherBody || otherBody.isKinematic)
                     {

@@ -85,7 +85,6 @@ public class Inventory
     public Inventory(int width, int height) => m_slots = width * height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
     public int CountItems(string name) => m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
-    public bool HaveItem(string name) => CountItems(name) > 0;
     /// <summary>Fills stacks of the item, then free slots; returns how many fitted.</summary>
     public int AddItem(GameObject prefab, int amount)
     {

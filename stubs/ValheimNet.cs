@@ -52,7 +52,6 @@ public class ZNet
 {
     public static ZNet instance = new();
     public DateTime GetTime() => new DateTime(2026, 1, 1).AddSeconds(Time.time);
-    public bool IsServer() => true;
 }
 
 public class ZNetView : MonoBehaviour
@@ -65,11 +64,9 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-    public void Register<T, U, V>(string name, Action<long, T, U, V> f) => m_functions[name] = f;
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? Everybody, method, parameters);
     public void InvokeRPC(long target, string method, params object[] parameters)
     {
