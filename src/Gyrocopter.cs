@@ -31,6 +31,8 @@ namespace Solrenia.FieldArtillery
         float Age(string key) => (Now - nview.GetZDO().GetLong(key)) / 1e7f;
         /// <summary>The pilot's last command; one older than half a second counts as none.</summary>
         Vector3 Command => Age("commanded") > 0.5f ? Vector3.zero : nview.GetZDO().GetVec3("command", Vector3.zero);
+        /// <summary>The name an inventory knows the item prefab by.</summary>
+        internal static string ItemName(string prefab) => ObjectDB.instance.GetItemPrefab(prefab)?.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
         static float WaterLevel(Vector3 point) { WaterVolume volume = null; return Floating.GetWaterLevel(point, ref volume); }
 
         internal void Configure(GyrocopterStation pilot, GyrocopterStation passenger = null, Container hopper = null, Transform propeller = null,
@@ -88,7 +90,7 @@ namespace Solrenia.FieldArtillery
             bool ridden = !Rider(0).IsNone(), airborne = !Marine && !Grounded; var command = Command;
             // Descending on the ground does nothing, so it is no input.
             if (!airborne) command.y = Mathf.Max(command.y, 0f);
-            bool wanted = ridden && (command != Vector3.zero || airborne); float left = zdo.GetFloat("fuel"); string item = fuel ?? "Coal";
+            bool wanted = ridden && (command != Vector3.zero || airborne); float left = zdo.GetFloat("fuel"); string item = ItemName(fuel ?? "Coal");
             // The next Coal is taken from the hopper only when the last one has burnt out.
             if (wanted && left <= 0f && hopper && hopper.GetInventory().CountItems(item) > 0) { hopper.GetInventory().RemoveItem(item, 1); left = BurnSeconds; }
             bool burning = wanted && left > 0f;

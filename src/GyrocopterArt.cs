@@ -112,6 +112,6 @@ namespace Solrenia.FieldArtillery
             var part = WagonModel.Child(box, name, new Vector3(0f, y, 0.23f)); var shape = new WagonModel(db, part);
             shape.Box(surface, 0f, 0f, 0f, 0.3f, height, 0.02f); shape.Commit(); part.gameObject.SetActive(false); return part.gameObject;
         }
-        void Update() { fire.SetActive(craft && craft.IsBurning); coal.SetActive(hopper && hopper.GetInventory().CountItems("Coal") > 0); }
+        void Update() { fire.SetActive(craft && craft.IsBurning); coal.SetActive(hopper && hopper.GetInventory().CountItems(Gyrocopter.ItemName("Coal")) > 0); }
     }
 }

@@ -45,7 +45,7 @@ public class GyrocopterTests
         Game.Use(go, "Passenger steps"); Game.Use(go, "Pilot controls");
         var rotor = go.transform.Find("Rotor").localRotation; Hold(2f, "Jump", "Forward", "Left");
         Assert.True(craft.IsBurning && go.transform.position.y > 2f && go.transform.position.x < 0f && go.transform.eulerAngles.y > 180f);
-        Assert.Equal(4, hopper.GetInventory().CountItems("Coal")); Assert.True(go.GetComponent<ZNetView>().GetZDO().GetFloat("fuel") < 19f);
+        Assert.Equal(4, hopper.GetInventory().CountItems("$item_coal")); Assert.True(go.GetComponent<ZNetView>().GetZDO().GetFloat("fuel") < 19f);
         Assert.NotEqual(rotor, go.transform.Find("Rotor").localRotation);
         Game.Use(go, "Pilot controls"); Assert.True(player.IsAttached()); Assert.Contains("Land the gyrocopter before getting out.", MessageHud.Shown);
         Hold(4f, "Crouch"); Assert.True(craft.IsLanded && !craft.IsBurning); Assert.Equal(0f, go.transform.position.y, 1);
