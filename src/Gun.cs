@@ -34,7 +34,7 @@ namespace Solrenia.FieldArtillery
             var at = player.GetHoverObject();
             if (at == m_slot.gameObject)
             {
-                var feed = ObjectDB.instance.GetItemPrefab(m_feed)?.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                var feed = Gyrocopter.ItemName(m_feed);
                 if (player.GetInventory().CountItems(feed) == 0) { player.Message(MessageHud.MessageType.Center, $"No {m_feed} to load."); return false; }
                 player.GetInventory().RemoveItem(feed, 1); m_nview.GetZDO().Set("rounds", Rounds + 1);
                 NativeAudio.Cue(m_sounds.Load, m_slot.position, 1f); return true;

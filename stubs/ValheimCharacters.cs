@@ -75,7 +75,6 @@ public class Player : Humanoid
     bool m_attached; Transform m_attachPoint; Vector3 m_detachOffset; IDoodadController m_doodadController;
     public long GetPlayerID() => m_playerID;
     public GameObject GetHoverObject() => m_hovering;
-    public Vector3 GetLookDir() => m_lookDir;
     public override bool IsTeleporting() => m_teleporting;
     public bool IsEncumbered() => false;
     public bool IsAttached() => m_attached;

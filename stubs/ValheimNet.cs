@@ -32,7 +32,7 @@ public class ZDO
     public enum ObjectType { Default, Prioritized, Solid, Terrain }
     static uint next;
     public readonly ZDOID m_uid = new(ZDOMan.GetSessionID(), ++next);
-    readonly Dictionary<string, object> values = new(); long owner = ZDOMan.GetSessionID();
+    readonly Dictionary<string, object> values = new();
     T Get<T>(string name, T fallback) => values.TryGetValue(name, out var v) && v is T t ? t : fallback;
     public void Set(string name, float value) => values[name] = value; public void Set(string name, int value) => values[name] = value;
     public void Set(string name, long value) => values[name] = value; public void Set(string name, bool value) => values[name] = value;
@@ -42,8 +42,7 @@ public class ZDO
     public long GetLong(string name, long fallback = 0L) => Get(name, fallback); public bool GetBool(string name, bool fallback = false) => Get(name, fallback);
     public string GetString(string name, string fallback = "") => Get(name, fallback); public Vector3 GetVec3(string name, Vector3 fallback) => Get(name, fallback);
     public ZDOID GetZDOID(string name) => Get(name, ZDOID.None);
-    public long GetOwner() => owner; public void SetOwner(long uid) => owner = uid;
-    public bool IsOwner() => owner == ZDOMan.GetSessionID();
+    public bool IsOwner() => true;
 }
 
 public static class ZDOMan { public static long GetSessionID() => 1L; }
@@ -56,7 +55,6 @@ public class ZNet
 
 public class ZNetView : MonoBehaviour
 {
-    public const long Everybody = 0L;
     public bool m_persistent; public ZDO.ObjectType m_type;
     ZDO m_zdo; readonly Dictionary<string, Delegate> m_functions = new();
     void Awake() { m_zdo = new ZDO(); ZNetScene.instance?.m_instances.Add(m_zdo.m_uid, this); }
@@ -67,7 +65,7 @@ public class ZNetView : MonoBehaviour
     public void Register(string name, Action<long> f) => m_functions[name] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name] = f;
-    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo?.GetOwner() ?? Everybody, method, parameters);
+    public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(ZDOMan.GetSessionID(), method, parameters);
     public void InvokeRPC(long target, string method, params object[] parameters)
     {
         if (!IsValid() || !m_functions.TryGetValue(method, out var f)) return;
