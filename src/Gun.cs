@@ -74,10 +74,10 @@ namespace Solrenia.FieldArtillery
     /// <summary>Shows the bolt part at its scale while the gun's drawn state equals <c>loaded</c>, and hides it (scale zero) otherwise.</summary>
     internal sealed class BoltDraw : MonoBehaviour
     {
-        [SerializeField] Transform bolt; [SerializeField] float scale; [SerializeField] bool loaded;
+        [SerializeField] Gun gun; [SerializeField] Transform bolt; [SerializeField] float scale; [SerializeField] bool loaded;
         internal static void Add(GunBuilder builder, Transform bolt, float scale, bool loaded)
-        { var draw = builder.Root.gameObject.AddComponent<BoltDraw>(); draw.bolt = bolt; draw.scale = scale; draw.loaded = loaded; }
-        void LateUpdate() => bolt.localScale = Vector3.one * (GetComponent<Gun>().Drawn == loaded ? scale : 0f);
+        { var draw = builder.Root.gameObject.AddComponent<BoltDraw>(); draw.gun = builder.Root.GetComponent<Gun>(); draw.bolt = bolt; draw.scale = scale; draw.loaded = loaded; }
+        void LateUpdate() => bolt.localScale = Vector3.one * (gun.Drawn == loaded ? scale : 0f);
     }
 
     /// <summary>What a gun's shot looks like: a copy of the model that flies from the muzzle under gravity and hits the
