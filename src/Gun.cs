@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 
 namespace Solrenia.FieldArtillery
@@ -99,7 +100,7 @@ namespace Solrenia.FieldArtillery
             void FixedUpdate()
             {
                 var from = transform.position; velocity += Physics.gravity * Time.deltaTime; var step = velocity * Time.deltaTime;
-                foreach (var hit in Physics.RaycastAll(from, step, step.magnitude))
+                foreach (var hit in Physics.RaycastAll(from, step, step.magnitude).OrderBy(hit => hit.distance))
                 {
                     if (hit.collider.isTrigger || hit.transform.root == craft) continue;
                     if (hit.collider.GetComponentInParent<IDestructible>() is { } target)

@@ -90,13 +90,14 @@ namespace Solrenia.FieldArtillery
             bool ridden = !Rider(0).IsNone(), airborne = !Marine && !Grounded; var command = Command;
             // Descending on the ground does nothing, so it is no input.
             if (!airborne) command.y = Mathf.Max(command.y, 0f);
-            bool wanted = ridden && (command != Vector3.zero || airborne); float left = zdo.GetFloat("fuel"); string item = ItemName(fuel ?? "Coal");
+            // The boat burns only when the drive takes power: not for Run alone, nor for steering at rest.
+            float speed = Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude;
+            bool wanted = ridden && (drive != null ? SpeedboatDrive.WantsPower(command, speed) : command != Vector3.zero || airborne); float left = zdo.GetFloat("fuel"); string item = ItemName(fuel ?? "Coal");
             // The next Coal is taken from the hopper only when the last one has burnt out.
             if (wanted && left <= 0f && hopper && hopper.GetInventory().CountItems(item) > 0) { hopper.GetInventory().RemoveItem(item, 1); left = BurnSeconds; }
             bool burning = wanted && left > 0f;
             zdo.Set("fuel", burning ? Mathf.Max(0f, left - dt) : left); zdo.Set("burning", burning);
             if (drive == null) { Fly(burning, command, airborne, dt); return; }
-            float speed = Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude;
             drive.Move(body, ridden, drive.Float(body, dt), burning && SpeedboatDrive.WantsPower(command, speed), command, dt);
             if (impact) impact.Track(Rider(0), body.linearVelocity);
         }

@@ -92,12 +92,13 @@ public static class Physics
     internal static Func<Vector3, float> groundAt = _ => float.NegativeInfinity;
     static HashSet<(Rigidbody, Collider)> touching = new();
 
+    /// <summary>As in Unity, the order of the hits is not by distance (here: the scene's order).</summary>
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity)
     {
         direction = direction.normalized; var hits = new List<RaycastHit>();
         foreach (var c in Solids())
             if (c.Ray(origin, direction, out float d, out var n) && d <= maxDistance) hits.Add(new RaycastHit { collider = c, distance = d, point = origin + direction * d, normal = n });
-        return hits.OrderBy(h => h.distance).ToArray();
+        return hits.ToArray();
     }
 
     static Collider[] Solids() => Engine.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<Collider>()).Where(c => c.Solid).ToArray();

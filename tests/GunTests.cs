@@ -30,10 +30,10 @@ public class GunTests
     {
         Man(2); Game.Use(boat, "Slot");
         Assert.Equal((player.GetPlayerID(), 1, 1, (IDoodadController)gun), (gun.User, Rounds, player.GetInventory().CountItems("$item_boltiron"), player.GetDoodadController()));
-        var target = Target(10f, 20f);
+        var behind = World.Spawn("Greydwarf", new Vector3(10.2f, 0f, 20.6f)).GetComponent<Character>(); var target = Target(10f, 20f);
         Assert.Equal(0.63f, BoltScale);
         ZInput.Press("Attack"); World.Step(0.5f);
-        Assert.Equal((-40f, player, 0, 0f), (target.GetHealth(), target.m_lastHit.GetAttacker(), Rounds, BoltScale));
+        Assert.Equal((-40f, 40f, player, 0, 0f), (target.GetHealth(), behind.GetHealth(), target.m_lastHit.GetAttacker(), Rounds, BoltScale));
         Assert.Equal(new[] { "sfx_arbalest_reload", "sfx_arbalest_fire" }, AudioSource.Played.Select(cue => cue.clip.name));
         Game.Use(boat, "Grips");
         Assert.Equal((0L, false), (gun.User, player.IsAttached()));

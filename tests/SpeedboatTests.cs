@@ -18,6 +18,8 @@ public class SpeedboatTests
     public void HelmDrivesSteersAndLeaves()
     {
         Board(); var wheel = boat.transform.Find("Helm wheel"); var mount = wheel.localRotation; var motor = boat.GetComponentInChildren<AudioSource>();
+        ZInput.Press("Run"); ZInput.Press("Right"); World.Step(1f); ZInput.ReleaseAll();
+        Assert.Equal((false, 5), (craft.IsBurning, boat.GetComponentInChildren<Container>().GetInventory().CountItems("$item_coal")));
         ZInput.Press("Forward"); World.Step(3f); float cruise = body.linearVelocity.z;
         Assert.True(player.IsAttached() && cruise > 8f && craft.IsBurning && motor.isPlaying && boat.transform.Find("Speedboat engine burn").gameObject.activeSelf);
         ZInput.Press("Run"); World.Step(2f); Assert.True(body.linearVelocity.z > cruise + 3f);
