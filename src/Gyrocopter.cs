@@ -26,7 +26,9 @@ namespace Solrenia.FieldArtillery
         internal float Rudder => drive?.Rudder ?? 0f;
         public ZDOID Rider(int role) => Valid ? nview.GetZDO().GetZDOID("rider" + role) : ZDOID.None;
         float Ground => ZoneSystem.instance.GetGroundHeight(transform.position);
-        bool Grounded => transform.position.y <= Ground + 0.1f;
+        /// <summary>On a slope the craft rests on the uphill corners of its frame (x ±0.555, z −1.47…1.23), so the highest ground under them counts.</summary>
+        bool Grounded => transform.position.y <= Mathf.Max(Mathf.Max(Under(-1f, -1.47f), Under(-1f, 1.23f)), Mathf.Max(Under(1f, -1.47f), Under(1f, 1.23f))) + 0.1f;
+        float Under(float x, float z) => ZoneSystem.instance.GetGroundHeight(transform.TransformPoint(new Vector3(x * 0.555f, 0f, z)));
         static long Now => ZNet.instance.GetTime().Ticks;
         float Age(string key) => (Now - nview.GetZDO().GetLong(key)) / 1e7f;
         /// <summary>The pilot's last command; one older than half a second counts as none.</summary>

@@ -119,8 +119,10 @@ public static class Physics
             t.position += v * dt;
             if (w.sqrMagnitude > 1e-12f) t.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * t.rotation;
             var own = b.Colliders.ToArray();
-            float bottom = own.Length > 0 ? own.Min(o => o.bounds.min.y) : t.position.y, ground = groundAt(t.position);
-            if (bottom < ground) { t.position += Vector3.up * (ground - bottom); if (v.y < 0f) v.y = 0f; }
+            // A box rests on the highest ground under its bottom corners.
+            float lift = own.Length > 0 ? own.OfType<BoxCollider>().SelectMany(o => new[] { -1f, 1f }.SelectMany(x => new[] { -1f, 1f }, (x, z) => o.transform.TransformPoint(o.center + Vector3.Scale(o.size * 0.5f, new Vector3(x, -1f, z)))))
+                .Max(p => groundAt(p) - p.y) : groundAt(t.position) - t.position.y;
+            if (lift > 0f) { t.position += Vector3.up * lift; if (v.y < 0f) v.y = 0f; }
             b.linearVelocity = v; b.angularVelocity = w;
         }
         var solids = Solids(); var now = new HashSet<(Rigidbody, Collider)>();

@@ -53,6 +53,13 @@ public class GyrocopterTests
     }
 
     [Fact]
+    public void OnASlopeItCountsAsLandedAndCanBeBoarded()
+    {
+        Place(); World.Ground = (x, z) => z * 0.2f; World.Step(1f);
+        Game.Use(go, "Pilot controls"); Assert.True(Seated(0));
+    }
+
+    [Fact]
     public void WithoutCoalItDoesNotClimb()
     {
         Place(0); Game.Use(go, "Pilot controls"); Hold(1f, "Jump");
