@@ -73,6 +73,8 @@ namespace Solrenia.FieldArtillery
             body.collisionDetectionMode = CollisionDetectionMode.ContinuousSpeculative;
             var sourceView = cart?.GetComponent<ZNetView>();
             if (sourceView != null) __result.GetComponent<ZNetView>().m_type = sourceView.m_type;
+            // As on the gyrocopter, the moving hull's position and velocity go to the ZDO, so it is saved and seen where it sails.
+            __result.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
             __result.AddComponent<CarriageLoading>();
             var root = __result.transform;
             var controller = __result.AddComponent<Gyrocopter>();
