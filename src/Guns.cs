@@ -98,8 +98,13 @@ namespace Solrenia.FieldArtillery
         internal void GripsAt(Transform parent, Vector3 position, Vector3 size) => Grips = Trigger(parent, "Grips", position, size);
         internal void SlotAt(Transform parent, Vector3 position, Vector3 size) => Slot = Trigger(parent, "Slot", position, size);
         Transform Trigger(Transform parent, string name, Vector3 position, Vector3 size)
-        { var area = Point(parent, name, position); var box = area.gameObject.AddComponent<BoxCollider>(); box.isTrigger = true; box.size = size; return area; }
+        { var area = Point(parent, name, position); var box = area.gameObject.AddComponent<BoxCollider>(); box.isTrigger = true; box.size = size; area.gameObject.AddComponent<GunTrigger>(); return area; }
     }
+
+    /// <summary>A Hoverable on the grips and the slot, as the seats and hopper have theirs, so the game reports the trigger itself as
+    /// the player's hover object rather than the body it belongs to, and the Gun above it can tell the two apart.</summary>
+    internal sealed class GunTrigger : MonoBehaviour, Hoverable
+    { public string GetHoverText() => GetComponentInParent<Gun>().GetHoverText(); public string GetHoverName() => GetComponentInParent<Gun>().GetHoverName(); }
 
     /// <summary>Keeps the vehicle's body kinematic while this peer doesn't own it or its zone isn't loaded, so only the
     /// owner's physics moves it.</summary>
