@@ -25,7 +25,7 @@ namespace Solrenia.FieldArtillery
         public bool CanFuel => IsLanded;
         internal float Rudder => drive?.Rudder ?? 0f;
         public ZDOID Rider(int role) => Valid ? nview.GetZDO().GetZDOID("rider" + role) : ZDOID.None;
-        float Ground => ZoneSystem.instance.GetGroundHeight(transform.position);
+        float Ground => Under(0f, 0f);
         /// <summary>On a slope the craft rests on the uphill corners of its frame (x ±0.555, z −1.47…1.23), so the highest ground under them counts.</summary>
         bool Grounded => transform.position.y <= Mathf.Max(Mathf.Max(Under(-1f, -1.47f), Under(-1f, 1.23f)), Mathf.Max(Under(1f, -1.47f), Under(1f, 1.23f))) + 0.1f;
         float Under(float x, float z) => ZoneSystem.instance.GetGroundHeight(transform.TransformPoint(new Vector3(x * 0.555f, 0f, z)));
@@ -93,14 +93,13 @@ namespace Solrenia.FieldArtillery
             // Descending on the ground does nothing, so it is no input.
             if (!airborne) command.y = Mathf.Max(command.y, 0f);
             // The boat burns only when the drive takes power: not for Run alone, nor for steering at rest.
-            float speed = Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude;
-            bool wanted = ridden && (drive != null ? SpeedboatDrive.WantsPower(command, speed) : command != Vector3.zero || airborne); float left = zdo.GetFloat("fuel"); string item = ItemName(fuel ?? "Coal");
+            bool wanted = ridden && (drive != null ? SpeedboatDrive.WantsPower(command, Vector3.ProjectOnPlane(body.linearVelocity, Vector3.up).magnitude) : command != Vector3.zero || airborne); float left = zdo.GetFloat("fuel"); string item = ItemName(fuel ?? "Coal");
             // The next Coal is taken from the hopper only when the last one has burnt out.
             if (wanted && left <= 0f && hopper && hopper.GetInventory().CountItems(item) > 0) { hopper.GetInventory().RemoveItem(item, 1); left = BurnSeconds; }
             bool burning = wanted && left > 0f;
             zdo.Set("fuel", burning ? Mathf.Max(0f, left - dt) : left); zdo.Set("burning", burning);
             if (drive == null) { Fly(burning, command, airborne, dt); return; }
-            drive.Move(body, ridden, drive.Float(body, dt), burning && SpeedboatDrive.WantsPower(command, speed), command, dt);
+            drive.Move(body, ridden, drive.Float(body, dt), burning, command, dt);
             if (impact) impact.Track(Rider(0), body.linearVelocity);
         }
 
