@@ -1,9 +1,6 @@
 using System;
 using System.Linq;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Rendering;
 
 namespace Solrenia.FieldArtillery;
 

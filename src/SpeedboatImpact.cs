@@ -1,6 +1,3 @@
-using System.Linq;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Solrenia.FieldArtillery;
