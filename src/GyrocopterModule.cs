@@ -230,10 +230,10 @@ namespace Solrenia.FieldArtillery
                 {
                     var stick = ZInput.GetJoyLeftStick();
                     // Stick and keys add together, so an axis can go past 1 when both are used.
-                    command.x = stick.x + dl("Right") - dl("Left");
-                    command.z = stick.y + dl("Forward") - dl("Backward");
+                    command.x = stick.x + Held("Right") - Held("Left");
+                    command.z = stick.y + Held("Forward") - Held("Backward");
                     // +1 climbs and −1 descends. Holding both keys or neither gives 0.
-                    command.y = dl("Jump", "JoyJump") - dl("Crouch", "JoyCrouch");
+                    command.y = Held("Jump", "JoyJump") - Held("Crouch", "JoyCrouch");
                 }
             }
             craft.SendMotion(command);
@@ -279,6 +279,6 @@ namespace Solrenia.FieldArtillery
         /// <summary>
         /// Returns 1 while the key or the pad button is held, otherwise 0.
         /// </summary>
-        internal static int dl(string key, string pad = null) => ZInput.GetButton(key) || pad != null && ZInput.GetButton(pad) ? 1 : 0;
+        internal static int Held(string key, string pad = null) => ZInput.GetButton(key) || pad != null && ZInput.GetButton(pad) ? 1 : 0;
     }
 }
