@@ -49,13 +49,13 @@ namespace Solrenia.FieldArtillery
             // Returns until both the scene and the hammer piece table exist; one of the later
             // patched calls retries.
             if (!scene || pieces == null) return;
-            var body = scene.GetPrefab("Cart");
+            var cart = scene.GetPrefab("Cart");
             var kiln = scene.GetPrefab("charcoal_kiln")?.GetComponent<Smelter>();
             var forge = pieces.Find(piece => piece.name == "forge")?.GetComponent<CraftingStation>();
             // The prefab is built only once, and only when the cart, kiln, forge and every recipe
             // item resolve. If any is missing, prefab stays null and nothing is registered.
-            if (!prefab && body && forge && kiln && Recipe.All(cost => __instance.GetItemPrefab(cost.Item)))
-                prefab = Build(__instance, body, kiln, forge);
+            if (!prefab && cart && forge && kiln && Recipe.All(cost => __instance.GetItemPrefab(cost.Item)))
+                prefab = Build(__instance, cart, kiln, forge);
             if (!prefab) return;
             // These checks keep repeated calls from adding the piece or the scene prefab twice.
             if (!pieces.Contains(prefab)) pieces.Add(prefab);
@@ -80,20 +80,20 @@ namespace Solrenia.FieldArtillery
             // Persistent, so the craft is saved. It uses the stock cart's sync type.
             var net = root.AddComponent<ZNetView>(); net.m_persistent = true; net.m_type = stock.GetComponent<ZNetView>().m_type;
             root.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
-            var tragan = stock.GetComponent<Piece>();
+            var stockPiece = stock.GetComponent<Piece>();
             var piece = root.AddComponent<Piece>(); piece.m_name = DisplayName;
             piece.m_description = "A two-seat flying craft. Feed Coal into the kiln hopper and use the pilot's seat to take off.";
             piece.m_category = Piece.PieceCategory.Crafting; piece.m_craftingStation = forge;
-            piece.m_icon = Files.PrefabIcon(host, PrefabId, kiln.GetComponent<Piece>()?.m_icon ?? tragan.m_icon);
-            piece.m_groundPiece = true; piece.m_noInWater = true; piece.m_placeEffect = tragan.m_placeEffect;
+            piece.m_icon = Files.PrefabIcon(host, PrefabId, kiln.GetComponent<Piece>()?.m_icon ?? stockPiece.m_icon);
+            piece.m_groundPiece = true; piece.m_noInWater = true; piece.m_placeEffect = stockPiece.m_placeEffect;
             piece.m_resources = Recipe.Select(cost => new Piece.Requirement
             {m_resItem = db.GetItemPrefab(cost.Item).GetComponent<ItemDrop>(), m_amount = cost.Amount, m_recover = true}).ToArray();
-            var sturdyness = stock.GetComponent<WearNTear>(); var health = root.AddComponent<WearNTear>();
+            var stockWear = stock.GetComponent<WearNTear>(); var health = root.AddComponent<WearNTear>();
             // m_supports false means other pieces get no structural support from the craft.
             health.m_health = 650f; health.m_noRoofWear = false; health.m_noSupportWear = false; health.m_supports = false;
-            if (sturdyness != null)
+            if (stockWear != null)
             {
-                health.m_materialType = sturdyness.m_materialType; health.m_hitEffect = sturdyness.m_hitEffect; health.m_destroyedEffect = sturdyness.m_destroyedEffect;
+                health.m_materialType = stockWear.m_materialType; health.m_hitEffect = stockWear.m_hitEffect; health.m_destroyedEffect = stockWear.m_destroyedEffect;
             }
             var gyrocopter = root.AddComponent<Gyrocopter>();
             // Role 0 is the pilot. Only role 0 sends flight input, and the two seats sit 1.0 apart
