@@ -56,14 +56,14 @@ namespace Solrenia.FieldArtillery
             var starboard = transform.position + transform.right * HalfBeam;
             // A level below −900 means no water was found. Only the centre sample decides whether
             // the craft floats at all.
-            float SurfaceLevel = Floating.GetWaterLevel(center, ref water[0]);
-            if (SurfaceLevel < -900f) return false;
-            float bowLevel = Wave(bow, 1, SurfaceLevel);
-            float sternLevel = Wave(stern, 2, SurfaceLevel);
-            float portLevel = Wave(port, 3, SurfaceLevel);
-            float starboardLevel = Wave(starboard, 4, SurfaceLevel);
+            float centerLevel = Floating.GetWaterLevel(center, ref water[0]);
+            if (centerLevel < -900f) return false;
+            float bowLevel = Wave(bow, 1, centerLevel);
+            float sternLevel = Wave(stern, 2, centerLevel);
+            float portLevel = Wave(port, 3, centerLevel);
+            float starboardLevel = Wave(starboard, 4, centerLevel);
             // Averaging the five samples smooths out single wave peaks.
-            float surface = (SurfaceLevel + bowLevel + sternLevel + portLevel + starboardLevel) * 0.2f;
+            float surface = (centerLevel + bowLevel + sternLevel + portLevel + starboardLevel) * 0.2f;
             // This offset makes central lift balance gravity at the waterline. For example, with
             // travel 2, force 1 and gravity 9.81: 2·9.81/50 ≈ 0.39.
             float free = floatTravel * -Physics.gravity.y / (50f * floatForce);
