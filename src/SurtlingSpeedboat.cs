@@ -56,14 +56,14 @@ namespace Solrenia.FieldArtillery
             AddDeck(new Vector3(0f, 0.36f, 1.92f), new Vector3(0.51f, 0.52f, 0.24f));
         }
 
-        private static void FitBoat(IModHost assets, GameObject cart, GameObject __result)
+        private static void FitBoat(IModHost assets, GameObject cart, GameObject boat)
         {
-            var gun = __result?.GetComponent<Gun>();
+            var gun = boat?.GetComponent<Gun>();
             // ConfigurePrefab may be handed any gun, so only this boat's prefab is changed. A null
-            // result also returns here.
+            // prefab also returns here.
             if (gun == null || gun.m_prefab != Prefab) return;
-            __result.GetComponent<Piece>().m_waterPiece = true;
-            var body = __result.GetComponent<Rigidbody>();
+            boat.GetComponent<Piece>().m_waterPiece = true;
+            var body = boat.GetComponent<Rigidbody>();
             body.isKinematic = false; body.useGravity = true; body.mass = 640f;
             // The centre of mass sits below and aft of the origin, which resists rolling on the
             // water.
@@ -72,13 +72,13 @@ namespace Solrenia.FieldArtillery
             body.maxDepenetrationVelocity = 2f;
             body.collisionDetectionMode = CollisionDetectionMode.ContinuousSpeculative;
             var sourceView = cart?.GetComponent<ZNetView>();
-            if (sourceView != null) __result.GetComponent<ZNetView>().m_type = sourceView.m_type;
+            if (sourceView != null) boat.GetComponent<ZNetView>().m_type = sourceView.m_type;
             // As on the gyrocopter, the moving hull's position and velocity go to the ZDO, so it is saved and seen where it sails.
-            __result.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
-            __result.AddComponent<CarriageLoading>();
-            var root = __result.transform;
-            var controller = __result.AddComponent<Gyrocopter>();
-            __result.AddComponent<SpeedboatImpact>();
+            boat.AddComponent<ZSyncTransform>().m_syncBodyVelocity = true;
+            boat.AddComponent<CarriageLoading>();
+            var root = boat.transform;
+            var controller = boat.AddComponent<Gyrocopter>();
+            boat.AddComponent<SpeedboatImpact>();
             var helm = WagonModel.Child(root, "Speedboat helm",
                 SpeedboatHullGeometry.Position(-0.43f, 0.97f, -0.73f));
             var helmHit = helm.gameObject.AddComponent<BoxCollider>();
@@ -94,17 +94,17 @@ namespace Solrenia.FieldArtillery
             var hopper = coal.gameObject.AddComponent<Container>();
             hopper.m_name = "Speedboat Coal Hopper";
             // The hatch child has no ZNetView of its own, so the hopper uses the boat's.
-            hopper.m_rootObjectOverride = __result.GetComponent<ZNetView>();
+            hopper.m_rootObjectOverride = boat.GetComponent<ZNetView>();
             // The hopper has a single slot and honours ward checks.
             hopper.m_width = 1; hopper.m_height = 1; hopper.m_checkGuardStone = true;
-            var source_container = cart?.GetComponent<Vagon>()?.m_container;
+            var sourceContainer = cart?.GetComponent<Vagon>()?.m_container;
             // Without a cart container the hopper keeps its default background and effects.
-            if (source_container != null)
+            if (sourceContainer != null)
             {
-                hopper.m_bkg = source_container.m_bkg;
-                hopper.m_openEffects = source_container.m_openEffects;
-                hopper.m_closeEffects = source_container.m_closeEffects;
-                hopper.m_destroyedLootPrefab = source_container.m_destroyedLootPrefab;
+                hopper.m_bkg = sourceContainer.m_bkg;
+                hopper.m_openEffects = sourceContainer.m_openEffects;
+                hopper.m_closeEffects = sourceContainer.m_closeEffects;
+                hopper.m_destroyedLootPrefab = sourceContainer.m_destroyedLootPrefab;
             }
             var burnPoint = SpeedboatHullGeometry.Position(0f, 0.72f, -1.73f);
             var burn = WagonModel.Child(root, "Speedboat engine burn", burnPoint).gameObject;
@@ -119,7 +119,7 @@ namespace Solrenia.FieldArtillery
             var source = motor.gameObject.AddComponent<AudioSource>();
             source.clip = Files.Sound(assets, "surtling-engine");
             // Borrows the cart container's mixer group and stays null if there is none.
-            source.outputAudioMixerGroup = source_container
+            source.outputAudioMixerGroup = sourceContainer
                 ?.GetComponentInChildren<AudioSource>(true)?.outputAudioMixerGroup;
             source.loop = true; source.playOnAwake = false; source.spatialBlend = 1f;
             source.rolloffMode = AudioRolloffMode.Logarithmic;
@@ -158,11 +158,11 @@ namespace Solrenia.FieldArtillery
                 for (var row = 0; row < sections.Length - 1; row++)
                 {
                     var bow = sections[row]; var stern = sections[row + 1];
-                    var outer = Point(bow, ref side); var innerBow = Point(stern, ref side);
+                    var fore = Point(bow, ref side); var aft = Point(stern, ref side);
                     // The last beam stops 76% of the way toward the final section.
                     if (row == sections.Length - 2)
-                        innerBow = Vector3.Lerp(outer, innerBow, 0.76f);
-                    visual.Beam("finewood", outer, innerBow, 0.10f, 0.085f);
+                        aft = Vector3.Lerp(fore, aft, 0.76f);
+                    visual.Beam("finewood", fore, aft, 0.10f, 0.085f);
                 }
                 // Rivets go only at interior sections, skipping the first and last.
                 for (var row = 1; row < sections.Length - 1; row++)
@@ -213,20 +213,20 @@ namespace Solrenia.FieldArtillery
         {
             var wheel = WagonModel.Child(root, "Helm wheel", SpeedboatHullGeometry.Position(0f, 0.99f, -0.27f));
             wheel.localRotation = Quaternion.Euler(72f, 0f, 0f);
-            var wood = new WagonModel(db, wheel);
-            wood.Cylinder("bronze", 0f, 0f, 0f, 0.072f, 0.064f);
+            var wheelModel = new WagonModel(db, wheel);
+            wheelModel.Cylinder("bronze", 0f, 0f, 0f, 0.072f, 0.064f);
             // Eight spokes at 45° steps cover the full circle.
             for (var spoke = 0; spoke < 8; spoke++)
             {
                 var angle = spoke * 45f;
                 var radial = Quaternion.Euler(0f, angle, 0f);
                 var tip = radial * Vector3.forward * 0.138f;
-                wood.Box("iron", tip.x, 0f, tip.z, 0.104f, 0.043f, 0.037f,
+                wheelModel.Box("iron", tip.x, 0f, tip.z, 0.104f, 0.043f, 0.037f,
                     new Vector3(0f, angle, 0f));
-                wood.Beam("iron", radial * Vector3.forward * 0.053f, radial * Vector3.forward * 0.145f,
+                wheelModel.Beam("iron", radial * Vector3.forward * 0.053f, radial * Vector3.forward * 0.145f,
                     0.024f, 0.033f);
             }
-            wood.Commit();
+            wheelModel.Commit();
             wheel.gameObject.AddComponent<SpeedboatHelmWheel>();
         }
 
@@ -234,9 +234,9 @@ namespace Solrenia.FieldArtillery
         {
             // The fixed ring hangs off the swivel's parent at the swivel's x and z with y 0, so it
             // stays put while the ring built on the swivel turns with the turret.
-            var static_ring = WagonModel.Child(swivel.parent, "Fixed turret ring",
+            var fixedRing = WagonModel.Child(swivel.parent, "Fixed turret ring",
                 new Vector3(swivel.localPosition.x, 0f, swivel.localPosition.z));
-            var bench = new WagonModel(db, static_ring);
+            var bench = new WagonModel(db, fixedRing);
             bench.Cylinder("rawwood", 0f, 0.493f, 0f, 0.47f, 0.25f);
             bench.Cylinder("bronze", 0f, 0.616f, 0f, 0.415f, 0.035f);
             bench.Commit();
