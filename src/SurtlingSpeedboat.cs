@@ -18,7 +18,7 @@ namespace Solrenia.FieldArtillery
                 Icon = polybolos.Icon, Category = Piece.PieceCategory.Crafting, Station = "forge",
                 Cost = () => "FineWood:32,Bronze:14,BronzeNails:24,SurtlingCore:4,LeatherScraps:6",
                 Health = 750f, Tints = polybolos.Tints, Carriage = null,
-                Build = b => BuildTurret(b), ConfigurePrefab = (cart, boat) => FitBoat(host, cart, boat),
+                Build = BuildTurret, ConfigurePrefab = (cart, boat) => FitBoat(host, cart, boat),
                 BuildArt = SurtlingSpeedboatArt.Build,
                 Traverse = new TraverseSpec { Up = 24f, Down = 9f, Side = 57f, Speed = 115f },
                 Fire = polybolos.Fire, Round = polybolos.Round, Feed = polybolos.Feed, Sounds = polybolos.Sounds
@@ -137,7 +137,7 @@ namespace Solrenia.FieldArtillery
         /// <summary>
         /// Item1 is the length (z), Item2 the half-width mirrored by side, and Item3 the height.
         /// </summary>
-        private static Vector3 Point(System.ValueTuple<float, float, float, float, float> station, ref int side) =>
+        private static Vector3 Point((float, float, float, float, float) station, int side) =>
             new Vector3(side * station.Item2, station.Item3, station.Item1);
 
         internal static void Build(ObjectDB db, Gun gun)
@@ -158,7 +158,7 @@ namespace Solrenia.FieldArtillery
                 for (var row = 0; row < sections.Length - 1; row++)
                 {
                     var bow = sections[row]; var stern = sections[row + 1];
-                    var fore = Point(bow, ref side); var aft = Point(stern, ref side);
+                    var fore = Point(bow, side); var aft = Point(stern, side);
                     // The last beam stops 76% of the way toward the final section.
                     if (row == sections.Length - 2)
                         aft = Vector3.Lerp(fore, aft, 0.76f);
@@ -167,8 +167,8 @@ namespace Solrenia.FieldArtillery
                 // Rivets go only at interior sections, skipping the first and last.
                 for (var row = 1; row < sections.Length - 1; row++)
                 {
-                    var wide = Point(sections[row], ref side);
-                    visual.Cylinder("bronze", wide.x, wide.y + 0.045f, wide.z, 0.031f, 0.02f);
+                    var rivet = Point(sections[row], side);
+                    visual.Cylinder("bronze", rivet.x, rivet.y + 0.045f, rivet.z, 0.031f, 0.02f);
                 }
                 visual.Box("rawwood", side * 0.64f, 0.454f, -0.24f, 0.22f, 0.14f, 1.32f);
                 visual.Beam("bronze", new Vector3(side * 0.49f, 0.548f, 1.09f),
@@ -290,7 +290,7 @@ namespace Solrenia.FieldArtillery
                 Tri("rawwood", a, UV(a), b, UV(b), c, UV(c)));
             foreach (var source in surfaces)
             {
-                var native = ItemModel.NativeSurface(db, source.Key);
+                (Material native, Rect rect) = ItemModel.NativeSurface(db, source.Key);
                 var (vertices, uv) = source.Value;
                 // The mesh is unindexed: every vertex gets its own index, so no vertex is shared
                 // between triangles and RecalculateNormals gives each face its own flat normal.
@@ -301,7 +301,7 @@ namespace Solrenia.FieldArtillery
                 {
                     // Maps the 0..1 UV into the material's atlas rectangle; for example, min (0.5,
                     // 0), size (0.25, 0.5) and uv (1, 1) give (0.75, 0.5).
-                    uv[i] = native.Item2.min + Vector2.Scale(uv[i], native.Item2.size);
+                    uv[i] = rect.min + Vector2.Scale(uv[i], rect.size);
                     indices[i] = i;
                 }
                 var shell = WagonModel.Child(parent, "Closed clinker hull " + source.Key, Vector3.zero).gameObject;
@@ -309,7 +309,7 @@ namespace Solrenia.FieldArtillery
                 mesh.SetVertices(vertices); mesh.SetUVs(0, uv);
                 mesh.SetTriangles(indices, 0); mesh.RecalculateNormals(); mesh.RecalculateTangents();
                 shell.AddComponent<MeshFilter>().sharedMesh = mesh;
-                shell.AddComponent<MeshRenderer>().sharedMaterial = native.Item1;
+                shell.AddComponent<MeshRenderer>().sharedMaterial = native;
             }
 
             // Planar UV from hull-space x and y: x from -0.72 to 0.72 and y from -0.24 to 0.85 map
