@@ -363,7 +363,7 @@ internal static class ItemModel
     /// </summary>
     internal static (Material, Rect) NativeSurface(ObjectDB db, string key)
     {
-        var source = key switch
+        (string Item, string Texture, Rect Region, Color Tint) source = key switch
         {
             "wood" or "worked_ash"
                 => ("SpearFlint", "Planks1c", Rect.MinMaxRect(0.035f, .18f, .965f, .79f), new Color(0.82f, 0.77f, 0.69f)),
@@ -383,13 +383,13 @@ internal static class ItemModel
         };
         if (!Surfaces.TryGetValue(key, out Material cached))
         {
-            GameObject sourcePrefab = db.GetItemPrefab(source.Item1);
+            GameObject sourcePrefab = db.GetItemPrefab(source.Item);
             // If the item prefab is missing or has no material with that texture, the Arbalest's
             // attach/Unloaded material is used.
             Material original =
                 sourcePrefab?.GetComponentsInChildren<MeshRenderer>(true)
                     .SelectMany(r => r.sharedMaterials)
-                    .FirstOrDefault(m => m != null && m.mainTexture?.name == source.Item2)
+                    .FirstOrDefault(m => m != null && m.mainTexture?.name == source.Texture)
                 ?? db.GetItemPrefab("CrossbowArbalest")
                     .transform.Find("attach/Unloaded")
                     .GetComponent<MeshRenderer>()
@@ -427,7 +427,7 @@ internal static class ItemModel
             }
             cached.name = "Field Artillery " + key;
             // Tint components above 1, as on bronze, brighten the texture.
-            cached.color = source.Item4;
+            cached.color = source.Tint;
             if (key == "ember")
             {
                 cached.EnableKeyword("_EMISSION");
@@ -435,6 +435,6 @@ internal static class ItemModel
             }
             Surfaces.Add(key, cached);
         }
-        return (cached, source.Item3);
+        return (cached, source.Region);
     }
 }
