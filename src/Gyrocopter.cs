@@ -125,8 +125,8 @@ namespace Solrenia.FieldArtillery
             if (lamp) lamp.SetActive(burning);
             if (!motor) return;
             if (burning != motor.isPlaying) { if (burning) motor.Play(); else motor.Stop(); }
-            // Louder and higher as the throttle opens, full at the full-power speed of 17.
-            float throttle = Mathf.Abs(SpeedboatDrive.Throttle(Command)) / 17f;
+            // Louder and higher as the throttle opens, full at the full-power speed.
+            float throttle = Mathf.Abs(SpeedboatDrive.Throttle(Command)) / SpeedboatDrive.FullSpeed;
             motor.volume = burning ? 0.3f + 0.7f * throttle : 0f; motor.pitch = 0.75f + 0.5f * throttle;
         }
     }

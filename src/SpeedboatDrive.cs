@@ -9,7 +9,7 @@ namespace Solrenia.FieldArtillery
     internal sealed class SpeedboatDrive
     {
         const float CruiseSpeed = 11f;
-        const float FullSpeed = 17f;
+        internal const float FullSpeed = 17f;
         const float ReverseSpeed = 4f;
         const float Acceleration = 5f;
         const float Coasting = 2.5f;
